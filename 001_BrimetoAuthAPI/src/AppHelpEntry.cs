@@ -1,0 +1,83 @@
+using System;
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Diagnostics;
+using MaterialDesignThemes.Wpf;
+
+namespace Brimeto.AuthAPI;
+
+public class AppHelpEntry : System.ComponentModel.INotifyPropertyChanged
+{
+    [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+    private string title;
+
+    public string Title
+    {
+        get => this.title;
+        set
+        {
+            if (string.Equals(this.title, value, StringComparison.Ordinal))
+                return;
+            this.title = value;
+            this.OnPropertyChanged(new PropertyChangedEventArgs(nameof(Title)));
+        }
+    }
+
+    [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+    private string toolTip;
+
+    public string ToolTip
+    {
+        get => this.toolTip;
+        set
+        {
+            if (string.Equals(this.toolTip, value, StringComparison.Ordinal))
+                return;
+            this.toolTip = value;
+            this.OnPropertyChanged(new PropertyChangedEventArgs(nameof(ToolTip)));
+        }
+    }
+
+    [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+    private System.Action action;
+
+    public System.Action Action
+    {
+        get => this.action;
+        set
+        {
+            if (object.Equals((object)this.action, (object)value))
+                return;
+            this.action = value;
+            this.OnPropertyChanged(new PropertyChangedEventArgs(nameof(Action)));
+        }
+    }
+
+    [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+    private MaterialDesignThemes.Wpf.PackIconKind icon = MaterialDesignThemes.Wpf.PackIconKind.Help;
+
+    public MaterialDesignThemes.Wpf.PackIconKind Icon
+    {
+        get => this.icon;
+        set
+        {
+            if (this.icon == value)
+                return;
+            this.icon = value;
+            this.OnPropertyChanged(new PropertyChangedEventArgs(nameof(Icon)));
+        }
+    }
+
+    [field: System.NonSerialized]
+    public event PropertyChangedEventHandler PropertyChanged;
+
+    [GeneratedCode("PropertyChanged.Fody", "4.1.0.0")]
+    [DebuggerNonUserCode]
+    protected void OnPropertyChanged(PropertyChangedEventArgs eventArgs)
+    {
+        PropertyChangedEventHandler propertyChangedEventHandler = this.PropertyChanged;
+        if (propertyChangedEventHandler == null)
+            return;
+        propertyChangedEventHandler((object)this, eventArgs);
+    }
+}
