@@ -84,11 +84,11 @@ namespace Brimeto.AuthAPI.View {
 				var res = await UserStatus.Status.RequestToken(Email);
 				// Waits a fixed 1.5 seconds after the reply before changing state.
 				await Task.Delay(1500);
-				if (res["company_logo"] != null) {
+				if (res?["company_logo"] != null) {
 					CompanyLogoUrl = (string)res["company_logo"];
 				}
 
-				if (res["generated_token"] != null && (bool)res["generated_token"])
+				if (res?["generated_token"] != null && (bool)res["generated_token"])
 					Status = LoginFlowState.Token;
 			}
 
