@@ -24,6 +24,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
@@ -260,7 +261,7 @@ namespace Autodesk.Revit.DB
             Title = System.IO.Path.GetFileNameWithoutExtension(pathName);
             IsWorkshared = (bool?)header["IsWorkshared"] ?? false;
             OpenOptions = openOptions;
-            Create = new Autodesk.Revit.Creation.Document();
+            Create = new Autodesk.Revit.Creation.Document(this);
             UIDocument = new UIDocument(this);
         }
 
