@@ -640,7 +640,7 @@ namespace Brimeto.Ribbon.DynaOne
         {
             get
             {
-                // CanStartProcess is raised again when a file's "Process" property changes, as
+                // CanStartProcess is raised again when a file's "Include" property changes, as
                 // well as on path and list changes.
                 return DynamoPath != "" && RevitFiles.Any(x => x.Include);
             }
@@ -850,7 +850,7 @@ namespace Brimeto.Ribbon.DynaOne
         }
         private void Rf_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == "Process")
+            if (e.PropertyName == "Include")
             {
                 NotifyPropertyChanged("CanStartProcess");
             }

@@ -293,6 +293,7 @@ namespace Autodesk.Revit.DB
 
         /// <summary>The stand-in document holds no elements.</summary>
         public Element GetElement(ElementId id) => null;
+        public Element GetElement(Reference reference) => null;
 
         public ModelPath GetCloudModelPath()
             => throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not a cloud model.");

@@ -25,7 +25,7 @@ namespace Autodesk.Revit.DB
         private readonly long value;
         public ElementId(long id) { value = id; }
         public ElementId(BuiltInCategory category) { value = (long)category; }
-        public long GetValue() => value;
+        public long Value => value;
         public static bool operator ==(ElementId a, ElementId b) => a?.value == b?.value;
         public static bool operator !=(ElementId a, ElementId b) => !(a == b);
         public override bool Equals(object obj) => obj is ElementId other && other.value == value;
@@ -182,6 +182,7 @@ namespace Autodesk.Revit.DB
         public ElementId ElementId { get; set; }
         public ElementId LinkedElementId { get; set; }
         public XYZ GlobalPoint { get; set; }
+        public Reference CreateReferenceInLink() => new Reference { ElementId = LinkedElementId, GlobalPoint = GlobalPoint };
     }
 
     public class Parameter
@@ -209,6 +210,7 @@ namespace Autodesk.Revit.DB
         public ElementId OwnerViewId { get; set; }
         public GeometryElement get_Geometry(Options options) => null;
         public Parameter get_Parameter(BuiltInParameter parameterId) => null;
+        public GeometryObject GetGeometryObjectFromReference(Reference reference) => null;
     }
 
     public class View : Element
