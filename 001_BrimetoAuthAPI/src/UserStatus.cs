@@ -48,12 +48,6 @@ namespace Brimeto.AuthAPI
         /// </summary>
         internal static readonly Brimeto.Utils.RegistryHelper LicensingProduct = new Brimeto.Utils.RegistryHelper("Licensing");
 
-        /// <summary>
-        /// Built from the registry cache with no network access; Update has to be called afterwards
-        /// to get live data.
-        /// </summary>
-        public static UserStatus Status { get; private set; } = InstantiateFromRegistry();
-
         // To detect proxies to the API and warn the user
         public bool DebugTLS { get; private set; } = false;
         /// <summary>
@@ -149,6 +143,13 @@ namespace Brimeto.AuthAPI
             { "en", "/en/sign_in/" },
             { "es", "/es/inicio_sesion/" },
         };
+
+        /// <summary>
+        /// Built from the registry cache with no network access; Update has to be called afterwards
+        /// to get live data. Declared after LangToLoginUrl, which the constructor reads, since
+        /// static fields are set in the order they are written.
+        /// </summary>
+        public static UserStatus Status { get; private set; } = InstantiateFromRegistry();
 
         /// <summary>
         /// Tries the keyboard input language, then the current UI culture, then the default.

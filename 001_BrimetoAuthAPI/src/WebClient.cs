@@ -1,5 +1,5 @@
 /*
- * Stand-in written from the callers: the web client of the licensing library. Inside namespace
+ * Written from its callers: the web client of the licensing library. Inside namespace
  * Brimeto.AuthAPI the name WebClient resolves to this class rather than System.Net.WebClient.
  * LicensingHost is the host every URL is built on and the issuer a lease token must name. It is
  * read on each use from the environment variable BRIMETO_LICENSING_HOST, else from the registry

@@ -284,6 +284,7 @@ namespace Brimeto.Ribbon.DynaOne
         }
         public void DoStartProcess(UIApplication uiApp)
         {
+            Aborting = false;
             ProcessRunning = true;
 
             CleanPrevious();

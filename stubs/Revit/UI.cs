@@ -162,6 +162,13 @@ namespace Autodesk.Revit.UI
 
     public class UIControlledApplication
     {
+        /// <summary>Revit runs WPF, which knows pack:// URIs (as the add-ins' icons use) from its start.</summary>
+        public UIControlledApplication()
+        {
+            if (!UriParser.IsKnownScheme("pack"))
+                UriParser.Register(new GenericUriParser(GenericUriParserOptions.GenericAuthority), "pack", -1);
+        }
+
         private readonly List<string> tabs = new List<string>();
         private readonly Dictionary<string, List<RibbonPanel>> panels = new Dictionary<string, List<RibbonPanel>>();
 

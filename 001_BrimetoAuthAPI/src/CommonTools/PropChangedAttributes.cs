@@ -1,5 +1,5 @@
 /*
- * Stand-in written from the callers: marker attributes for view models that raise PropertyChanged
+ * Written from its callers: marker attributes for view models that raise PropertyChanged
  * by hand next to PropertyChanged.Fody weaving. They carry no data and change no behaviour.
  */
 using System;

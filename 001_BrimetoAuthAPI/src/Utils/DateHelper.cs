@@ -1,5 +1,5 @@
 /*
- * Stand-in written from the callers: time helpers for lease checks. CurrentTimestamp gives the
+ * Written from its callers: time helpers for lease checks. CurrentTimestamp gives the
  * current UTC time as Unix seconds, the unit of the JWT exp, iat and nbf claims.
  */
 using System;

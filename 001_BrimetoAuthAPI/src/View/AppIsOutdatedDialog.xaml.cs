@@ -1,5 +1,5 @@
 /*
- * Stand-in written from the callers: code-behind of the dialog UserStatus.AppNeedsUpdate shows
+ * Written from its callers: code-behind of the dialog UserStatus.AppNeedsUpdate shows
  * with the outdated CMLApplication as its DataContext; it only loads its markup.
  */
 using System.Windows.Controls;

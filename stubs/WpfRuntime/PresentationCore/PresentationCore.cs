@@ -53,6 +53,9 @@ namespace System.Windows
         public bool GetDataPresent(string format) => data.ContainsKey(format);
     }
 
+    public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
+    public class RoutedEventArgs : EventArgs { }
+
     public class UIElement : DependencyObject
     {
         public bool IsEnabled { get; set; } = true;

@@ -8,11 +8,9 @@ namespace System.Windows
 {
     public class ResourceDictionary : Dictionary<object, object>
     {
-        public Collection<ResourceDictionary> MergedDictionaries { get; } = new Collection<ResourceDictionary>();
+        public System.Collections.ObjectModel.Collection<ResourceDictionary> MergedDictionaries { get; } = new System.Collections.ObjectModel.Collection<ResourceDictionary>();
         public Uri Source { get; set; }
     }
-
-    public class Collection<T> : List<T> { }
 
     public class FrameworkElement : UIElement
     {
@@ -23,8 +21,6 @@ namespace System.Windows
         public event RoutedEventHandler Loaded { add { } remove { } }
     }
 
-    public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
-    public class RoutedEventArgs : EventArgs { }
 
     public class Window : System.Windows.Controls.ContentControl
     {
@@ -65,7 +61,39 @@ namespace System.Windows.Controls
 
     public class UserControl : ContentControl { }
 
-    public class ValidationRule
+    public abstract class ValidationRule
     {
+        public abstract ValidationResult Validate(object value, System.Globalization.CultureInfo cultureInfo);
+    }
+
+    public class ValidationResult
+    {
+        public ValidationResult(bool isValid, object errorContent) { IsValid = isValid; ErrorContent = errorContent; }
+        public static ValidationResult ValidResult { get; } = new ValidationResult(true, null);
+        public bool IsValid { get; }
+        public object ErrorContent { get; }
+    }
+}
+
+namespace Microsoft.Win32
+{
+    public abstract class CommonDialog
+    {
+        /// <summary>There is no user to choose: the dialog is cancelled.</summary>
+        public bool? ShowDialog() => false;
+    }
+
+    public abstract class FileDialog : CommonDialog
+    {
+        public string Title { get; set; }
+        public string InitialDirectory { get; set; }
+        public string Filter { get; set; }
+        public string FileName { get; set; } = "";
+        public string[] FileNames => new string[0];
+    }
+
+    public sealed class OpenFileDialog : FileDialog
+    {
+        public bool Multiselect { get; set; }
     }
 }
