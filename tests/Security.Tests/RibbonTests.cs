@@ -43,7 +43,7 @@ namespace Security.Tests
             Result result = registered.Execute(data, ref message, new Autodesk.Revit.DB.ElementSet());
 
             Assert.Equal(Result.Cancelled, result);
-            LeaseManager lease = new Command().GetAppInfo();
+            LeaseManager lease = UserStatus.Status.LeaseManagerFromUUID(LicenceServer.DynaOneUuid, "DynaOne");
             Assert.True(lease.LicenseChecked);
             // The stand-in publishes DynaOne 2.0.0, newer than this build: the flow is the outdated one.
             Assert.Equal(LeaseState.Outdated, lease.LeaseState);
