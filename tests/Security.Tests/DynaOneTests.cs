@@ -117,8 +117,11 @@ namespace Security.Tests
             Assert.False(model.CanStartProcess);
             model.DynamoPath = Script();
             Assert.True(model.CanStartProcess);
+            var changed = new System.Collections.Generic.List<string>();
+            model.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
             File("A").Include = false;
             Assert.False(model.CanStartProcess);
+            Assert.Equal(new[] { "CanStartProcess" }, changed);  // the view's Start button follows
         }
 
         [Fact]
