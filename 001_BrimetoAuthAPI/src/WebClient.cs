@@ -6,7 +6,8 @@
  * value "LicensingHost" of the "Licensing" product (HKCU\Software\Brimeto\Licensing), else
  * DefaultLicensingHost. The code names no licensing host; the only host it names is the
  * feedback service of ReporterModel, whose .example domain (RFC 2606) never resolves, so without
- * a setting every licensing call fails and leases stay NoAuth.
+ * a setting every licensing call and report fails and leases stay NoAuth. ReporterModel's
+ * feedback address is built on the same host.
  * The session cookie is kept in UserStatus.Cookie (a Cookie header value, "a=1; b=2"): it is sent
  * with each request to the licensing host, and every Set-Cookie answer from that host is merged
  * back into it, under the cross-process cookie lock. That is how login and logout persist.

@@ -6,7 +6,7 @@ this machine. It ALWAYS REFUSES A LICENCE: it holds no key, signs nothing, and g
 answers a lease. Its users, tokens and applications come only from its command line and its own
 JSON data file; it has no other fixed answers.
 
-Routes (HOST is what the library's WebClient.LicensingHost must be set to, e.g. 127.0.0.1:8443,
+Routes (HOST is what the library's WebClient.LicensingHost must be set to, e.g. localhost:8443,
 through the environment variable BRIMETO_LICENSING_HOST or the registry value "LicensingHost" of
 the "Licensing" product; the library builds https://HOST/...):
 
@@ -39,6 +39,13 @@ the "Licensing" product; the library builds https://HOST/...):
   GET  /  and  /{lang}/{name}/docs/
        Plain HTML pages (what OpenUrl/SSO redirects land on in a browser).
   GET  any path listed under "files" in the data file (e.g. an office template): that file.
+  GET  /api/v0.1/feedback
+       The report service's challenge (View/ReporterDialog.Model.cs): a text body "ID,SALT", new
+       for each GET.
+  POST /api/v0.1/feedback, multipart form fields id, response, subject, message
+       Accepted (200) only when id is a challenge this server issued and not yet used, and
+       response is the lowercase hex MD5 of the ASCII bytes of ID + SALT; else 403. An accepted
+       report is appended to the --reports file, or printed when there is none.
 
 Data file (--data FILE), every key optional:
   {"users": [{"email": "a@b.example", "token": "123456", "name": "A B",
@@ -52,7 +59,8 @@ urls.trial = /{lang}/trial/{uuid}/ unless it sets "trial": false or its own urls
 
 Command line:
   python3 stubs/licence-server/licence_server.py --port 8443 --cert cert.pem --key key.pem \
-      [--data data.json] [--user EMAIL:TOKEN[:NAME]]... [--app UUID:NAME:VERSION[:CATEGORY]]...
+      [--data data.json] [--user EMAIL:TOKEN[:NAME]]... [--app UUID:NAME:VERSION[:CATEGORY]]... \
+      [--reports FILE]
 It listens on 127.0.0.1 only. When the --cert file does not exist (or --cert is not given) a
 self-signed certificate for localhost/127.0.0.1 is made first with:
   openssl req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN=localhost \
@@ -65,6 +73,9 @@ or skip verification (curl -k). Try it by hand:
 """
 
 import argparse
+import email
+import email.policy
+import hashlib
 import html
 import http.cookies
 import json
@@ -79,6 +90,7 @@ import urllib.parse
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 API = "/api/v0.2"
+FEEDBACK = "/api/v0.1/feedback"
 # The login page of each language the library supports (UserStatus.LangToLoginUrl).
 LOGIN_PATHS = {
     "/ca/inici_sessio/": "ca",
@@ -117,6 +129,8 @@ class Store:
         self.files = dict(data.get("files", {}))
         self.sessions = {}    # session id -> email
         self.sso_tokens = {}  # one-time SSO token -> email
+        self.challenges = {}  # feedback challenge id -> salt, each used once
+        self.reports = None   # file that accepted reports are appended to
         self.lock = threading.Lock()
 
     def path(self, p):
@@ -162,6 +176,28 @@ class Store:
                 return False
             del self.sso_tokens[tok]
             return True
+
+    def new_challenge(self):
+        cid, salt = secrets.token_hex(8), secrets.token_hex(8)
+        with self.lock:
+            self.challenges[cid] = salt
+        return cid, salt
+
+    def answer_challenge(self, cid, response):
+        with self.lock:
+            salt = self.challenges.pop(cid, None)
+        if salt is None:
+            return False
+        return response == hashlib.md5((cid + salt).encode("ascii")).hexdigest()
+
+    def keep_report(self, subject, message):
+        text = "=== Report: %s\n%s\n\n" % (subject, message)
+        with self.lock:
+            if self.reports:
+                with open(self.reports, "a", encoding="utf-8") as f:
+                    f.write(text)
+            else:
+                print(text, end="", flush=True)
 
     def listing(self, lang, user):
         applications = {}
@@ -246,6 +282,14 @@ class Handler(BaseHTTPRequestHandler):
             if app is None or not app.get("installer"):
                 return self.send_json(404, {"status": 404, "detail": "no installer"})
             return self.send_file(self.store.path(app["installer"]))
+        if path == FEEDBACK:
+            body = ("%s,%s" % self.store.new_challenge()).encode("ascii")
+            self.send_response(200)
+            self.send_header("Content-Type", "text/plain; charset=ascii")
+            self.send_header("Content-Length", str(len(body)))
+            self.end_headers()
+            self.wfile.write(body)
+            return None
         if path in LOGIN_PATHS:
             return self.login_get(q)
         if len(parts) == 3 and parts[1] == "trial":
@@ -259,6 +303,8 @@ class Handler(BaseHTTPRequestHandler):
 
     def do_POST(self):
         path, q = self.parse()
+        if path == FEEDBACK:
+            return self.feedback()
         if path not in LOGIN_PATHS:
             return self.send_json(404, {"status": 404, "detail": "not found"})
         length = int(self.headers.get("Content-Length") or 0)
@@ -281,6 +327,23 @@ class Handler(BaseHTTPRequestHandler):
                               [self.session_cookie(user["email"])])
 
     # --- handlers --------------------------------------------------------------------------
+    def feedback(self):
+        length = int(self.headers.get("Content-Length") or 0)
+        head = "Content-Type: %s\r\n\r\n" % self.headers.get("Content-Type", "")
+        msg = email.message_from_bytes(head.encode("latin-1") + self.rfile.read(length),
+                                       policy=email.policy.HTTP)
+        form = {}
+        if msg.is_multipart():
+            for part in msg.iter_parts():
+                name = part.get_param("name", header="content-disposition")
+                if name:
+                    form[name] = part.get_payload(decode=True).decode(
+                        part.get_content_charset() or "utf-8", "replace")
+        if not self.store.answer_challenge(form.get("id", ""), form.get("response", "")):
+            return self.send_json(403, {"status": 403, "detail": "challenge not answered"})
+        self.store.keep_report(form.get("subject", ""), form.get("message", ""))
+        return self.send_json(200, {"status": 200, "detail": "report received"})
+
     def get_auth(self, uuid, v):
         app = self.store.app(uuid)
         if app is None:
@@ -328,6 +391,7 @@ def main(argv=None):
     p.add_argument("--data", help="JSON file with users, applications and files")
     p.add_argument("--user", action="append", default=[], metavar="EMAIL:TOKEN[:NAME]")
     p.add_argument("--app", action="append", default=[], metavar="UUID:NAME:VERSION[:CATEGORY]")
+    p.add_argument("--reports", help="file that accepted error and feedback reports are appended to")
     a = p.parse_args(argv)
 
     data, base_dir = {}, os.getcwd()
@@ -363,11 +427,12 @@ def main(argv=None):
         print("made self-signed certificate %s (key %s)" % (cert, key), flush=True)
 
     Handler.store = Store(data, base_dir)
+    Handler.store.reports = a.reports
     httpd = ThreadingHTTPServer(("127.0.0.1", a.port), Handler)
     ctx = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     ctx.load_cert_chain(cert, key)
     httpd.socket = ctx.wrap_socket(httpd.socket, server_side=True)
-    print("licence server stand-in on https://127.0.0.1:%d (LicensingHost 127.0.0.1:%d); "
+    print("licence server stand-in on https://127.0.0.1:%d (LicensingHost localhost:%d); "
           "it refuses every licence" % (a.port, a.port), flush=True)
     try:
         httpd.serve_forever()

@@ -32,24 +32,31 @@ namespace Security.Tests
             listener.Stop();
 
             string dir = Temp.NewDirectory();
+            ReportsFile = Path.Combine(dir, "reports.txt");
             string script = Path.Combine(Temp.RepoRoot, "stubs", "licence-server", "licence_server.py");
             process = Process.Start(new ProcessStartInfo("python3",
-                $"\"{script}\" --port {Port} --cert \"{dir}/cert.pem\" --key \"{dir}/key.pem\" --user {Email}:{Token}:Ann --app {DynaOneUuid}:DynaOne:2.0.0:revit --app 0a1b2c3d-0000-4000-8000-000000000001:OtherApp:1.0.0")
+                $"\"{script}\" --port {Port} --cert \"{dir}/cert.pem\" --key \"{dir}/key.pem\" --user {Email}:{Token}:Ann --app {DynaOneUuid}:DynaOne:2.0.0:revit --app 0a1b2c3d-0000-4000-8000-000000000001:OtherApp:1.0.0 --reports \"{ReportsFile}\"")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
             process.ErrorDataReceived += (s, e) => { };
             process.BeginErrorReadLine();
             // The server prints its banner once it listens.
             while (!process.StandardOutput.ReadLine().StartsWith("licence server")) { }
 
-            // The stand-in's certificate is self-signed; only the tests accept it.
-            ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => true;
+            // The stand-in's certificate is self-signed, made for localhost; only the tests trust
+            // it, in the user store of .ci/test's fresh HOME (HttpClient ignores ServicePointManager).
+            Process.Start(new ProcessStartInfo("cert-sync", $"--quiet --user \"{dir}/cert.pem\"") { UseShellExecute = false }).WaitForExit();
             Use();
         }
 
         public int Port { get; }
 
+        /// <summary>Where the stand-in appends the error and feedback reports it accepts.</summary>
+        public string ReportsFile { get; }
+
+        public string Reports => File.Exists(ReportsFile) ? File.ReadAllText(ReportsFile) : "";
+
         /// <summary>Points the library at this server again after a test pointed it elsewhere.</summary>
-        public void Use() => Environment.SetEnvironmentVariable("BRIMETO_LICENSING_HOST", "127.0.0.1:" + Port);
+        public void Use() => Environment.SetEnvironmentVariable("BRIMETO_LICENSING_HOST", "localhost:" + Port);
 
         /// <summary>Points the library at a closed port of this machine: no server answers.</summary>
         public static void UseNoServer() => Environment.SetEnvironmentVariable("BRIMETO_LICENSING_HOST", "127.0.0.1:1");

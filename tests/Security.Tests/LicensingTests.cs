@@ -170,7 +170,7 @@ namespace Security.Tests
         public void ReportHoldsTheUserWordsAndTheExceptionChain()
         {
             var error = new InvalidOperationException("outer", new FormatException("inner cause"));
-            var report = new ReporterModel { Exception = error, Email = "", UserMessage = "It stopped." };
+            var report = new ReporterModel { Exception = error, Email = "", UserMessage = "It stopped.", WindowTitle = "Error Report: DynaOne" };
 
             string text = report.ToString();
 
@@ -180,9 +180,28 @@ namespace Security.Tests
             Assert.Contains("inner cause", text);
             Assert.True(report.IsException);
             Assert.Equal(ReportFlowState.Step1Login, report.Status);
-            // Closing an error report sends it, whether or not it arrives.
+            // Closing an error report sends it.
             report.DialogClosing(null, EventArgs.Empty);
             WaitFor(() => report.Status == ReportFlowState.Step3ThankYou);
+            Assert.Contains("=== Report: Error Report: DynaOne", server.Reports);
+            Assert.Contains("inner cause", server.Reports);
+        }
+
+        [Fact]
+        public void FeedbackOfASignedInUserReachesTheServer()
+        {
+            Login(LicenceServer.Token);
+            var report = new ReporterModel { WindowTitle = "Feedback Report: DynaOne", UserMessage = "Please add a filter." };
+            Assert.Equal(ReportFlowState.Step2Message, report.Status);
+            bool ended = false;
+            report.FlowEnding += (s, e) => ended = true;
+
+            report.SendReportCommand.Execute(null);
+            WaitFor(() => ended);
+
+            Assert.Equal(ReportFlowState.Step3ThankYou, report.Status);
+            Assert.Contains("=== Report: Feedback Report: DynaOne", server.Reports);
+            Assert.Contains(LicenceServer.Email + " said" + Environment.NewLine + "Please add a filter.", server.Reports);
         }
     }
 }
