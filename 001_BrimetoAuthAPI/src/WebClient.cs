@@ -4,10 +4,10 @@
  * LicensingHost is the host every URL is built on and the issuer a lease token must name. It is
  * read on each use from the environment variable BRIMETO_LICENSING_HOST, else from the registry
  * value "LicensingHost" of the "Licensing" product (HKCU\Software\Brimeto\Licensing), else
- * DefaultLicensingHost. The code names no licensing host; the only host it names is the
- * feedback service of ReporterModel, whose .example domain (RFC 2606) never resolves, so without
- * a setting every licensing call and report fails and leases stay NoAuth. ReporterModel's
- * feedback address is built on the same host.
+ * DefaultLicensingHost. The code names no licensing host; the default is the host that
+ * ReporterModel's feedback service was named on, whose .example domain (RFC 2606) never resolves,
+ * so without a setting every licensing call and report fails and leases stay NoAuth.
+ * ReporterModel's feedback address is built on the same host (UserStatus.BaseURL).
  * The session cookie is kept in UserStatus.Cookie (a Cookie header value, "a=1; b=2"): it is sent
  * with each request to the licensing host, and every Set-Cookie answer from that host is merged
  * back into it, under the cross-process cookie lock. That is how login and logout persist.

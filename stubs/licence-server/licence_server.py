@@ -120,7 +120,7 @@ def is_older(requested, published):
 class Store:
     """Users, applications and files from the command line and data file; sessions in memory."""
 
-    def __init__(self, data, base_dir):
+    def __init__(self, data, base_dir, reports=None):
         self.base_dir = base_dir
         self.users = {}
         for u in data.get("users", []):
@@ -130,7 +130,7 @@ class Store:
         self.sessions = {}    # session id -> email
         self.sso_tokens = {}  # one-time SSO token -> email
         self.challenges = {}  # feedback challenge id -> salt, each used once
-        self.reports = None   # file that accepted reports are appended to
+        self.reports = reports  # file that accepted reports are appended to, else printed
         self.lock = threading.Lock()
 
     def path(self, p):
@@ -224,25 +224,24 @@ class Handler(BaseHTTPRequestHandler):
     server_version = "LicenceServerStandIn/1"
 
     # --- answers ---------------------------------------------------------------------------
-    def send_json(self, code, obj, extra_headers=()):
-        body = json.dumps(obj).encode("utf-8")
+    def send_body(self, code, content_type, body, extra_headers=()):
         self.send_response(code)
-        self.send_header("Content-Type", "application/json; charset=utf-8")
+        self.send_header("Content-Type", content_type)
         self.send_header("Content-Length", str(len(body)))
         for k, v in extra_headers:
             self.send_header(k, v)
         self.end_headers()
         self.wfile.write(body)
 
+    def send_json(self, code, obj, extra_headers=()):
+        body = json.dumps(obj).encode("utf-8")
+        self.send_body(code, "application/json; charset=utf-8", body, extra_headers)
+
     def send_html(self, code, text):
         body = ("<!DOCTYPE html><html><body><p>%s</p>"
                 "<p>Licensing server stand-in: it never grants a licence.</p></body></html>"
                 % html.escape(text)).encode("utf-8")
-        self.send_response(code)
-        self.send_header("Content-Type", "text/html; charset=utf-8")
-        self.send_header("Content-Length", str(len(body)))
-        self.end_headers()
-        self.wfile.write(body)
+        self.send_body(code, "text/html; charset=utf-8", body)
 
     def send_file(self, path):
         try:
@@ -250,11 +249,7 @@ class Handler(BaseHTTPRequestHandler):
                 body = f.read()
         except OSError:
             return self.send_json(404, {"status": 404, "detail": "file not found"})
-        self.send_response(200)
-        self.send_header("Content-Type", "application/octet-stream")
-        self.send_header("Content-Length", str(len(body)))
-        self.end_headers()
-        self.wfile.write(body)
+        self.send_body(200, "application/octet-stream", body)
 
     def session_cookie(self, email):
         sid = self.store.new_session(email)
@@ -284,12 +279,7 @@ class Handler(BaseHTTPRequestHandler):
             return self.send_file(self.store.path(app["installer"]))
         if path == FEEDBACK:
             body = ("%s,%s" % self.store.new_challenge()).encode("ascii")
-            self.send_response(200)
-            self.send_header("Content-Type", "text/plain; charset=ascii")
-            self.send_header("Content-Length", str(len(body)))
-            self.end_headers()
-            self.wfile.write(body)
-            return None
+            return self.send_body(200, "text/plain; charset=ascii", body)
         if path in LOGIN_PATHS:
             return self.login_get(q)
         if len(parts) == 3 and parts[1] == "trial":
@@ -426,8 +416,7 @@ def main(argv=None):
         make_cert(cert, key)
         print("made self-signed certificate %s (key %s)" % (cert, key), flush=True)
 
-    Handler.store = Store(data, base_dir)
-    Handler.store.reports = a.reports
+    Handler.store = Store(data, base_dir, a.reports)
     httpd = ThreadingHTTPServer(("127.0.0.1", a.port), Handler)
     ctx = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     ctx.load_cert_chain(cert, key)

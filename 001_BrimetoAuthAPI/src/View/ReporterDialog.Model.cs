@@ -173,7 +173,7 @@ namespace Brimeto.AuthAPI.View
             }
         }
 
-        private static string POSTAddress => "https://" + WebClient.LicensingHost + "/api/v0.1/feedback";
+        private static string POSTAddress => UserStatus.BaseURL + "/api/v0.1/feedback";
         private async Task DoSetEmail()
         {
             // Cleared during the check and restored at the end, so bound controls can block a
