@@ -489,7 +489,7 @@ namespace Brimeto.AuthAPI
 
             if (string.IsNullOrWhiteSpace(email) || string.IsNullOrWhiteSpace(token)) return FormURL(absolute);
 
-            return LoginURL + "?next=" + absolute + "&email=" + email + "&token=" + token;
+            return LoginURL + "?next=" + absolute + "&email=" + WebUtility.UrlEncode(email) + "&token=" + WebUtility.UrlEncode(token);
         }
 
         /// <summary>
@@ -503,7 +503,7 @@ namespace Brimeto.AuthAPI
             {
                 var url = app.Urls["trial"];
                 var email = Person?.Email;
-                var full_url = FormURL(url) + "?json=true&email=" + email;
+                var full_url = FormURL(url) + "?json=true&email=" + WebUtility.UrlEncode(email);
                 using (var wc = new WebClient())
                 {
                     var result = await wc.DownloadStringTaskAsync(full_url);
@@ -550,6 +550,7 @@ namespace Brimeto.AuthAPI
             {
                 if (!m.WaitOne(2000))
                 {
+                    m.Dispose();
                     return null;
                 }
             }
@@ -628,9 +629,10 @@ namespace Brimeto.AuthAPI
             // Clears the cookie under the cross-process lock, then Update reloads the listing.
             SignOutCommand = new View.SimpleRelayCommand(async o =>
             {
-                using (GetGlobalCookieLock())
+                using (var cookieLock = GetGlobalCookieLock())
                 {
                     UserStatus.Cookie = null;
+                    cookieLock?.ReleaseMutex();
                 }
 
                 await Task.WhenAll(new[] { Update() });

@@ -405,9 +405,9 @@ namespace Brimeto.Ribbon.DynaOne
 
             string fileName = "DynaOneReport.csv";
 
-            // "hh" is a 12-hour clock, so reports made twelve hours apart in one day get the same
-            // name.
-            string timeStamp = $"{DateTime.Now.ToString("yyyyMMdd-hhmmss")}";
+            // "HH" is a 24-hour clock, so reports made twelve hours apart in one day get their own
+            // names.
+            string timeStamp = $"{DateTime.Now.ToString("yyyyMMdd-HHmmss")}";
 
             string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"{timeStamp}_{fileName}");
 
@@ -766,8 +766,10 @@ namespace Brimeto.Ribbon.DynaOne
                 rvtFile.Error = "";
                 rvtFile.Warning = "";
                 rvtFile.Output = "";
+                rvtFile.Input = "";
                 rvtFile.OpenWarnings = "";
             }
+            ProcessedFiles.Clear();
         }
         private void UpdateRevitFiles()
         {
@@ -951,8 +953,15 @@ namespace Brimeto.Ribbon.DynaOne
             // The handler is attached only around the open call so that warnings raised by the
             // script later are not collected as file-open warnings.
             uiApp.Application.FailuresProcessing += Application_OpenFailuresProcessing;
-            UIDocument uiDoc = uiApp.OpenAndActivateDocument(fp, openOpt, false, new TestCloudCallback());
-            uiApp.Application.FailuresProcessing -= Application_OpenFailuresProcessing;
+            UIDocument uiDoc;
+            try
+            {
+                uiDoc = uiApp.OpenAndActivateDocument(fp, openOpt, false, new TestCloudCallback());
+            }
+            finally
+            {
+                uiApp.Application.FailuresProcessing -= Application_OpenFailuresProcessing;
+            }
 
             // ShownDialogs was cleared just before opening, so this holds only what this one file
             // raised while it opened.
@@ -1133,8 +1142,8 @@ namespace Brimeto.Ribbon.DynaOne
 
             ProcessRunning = false;
 
-            // Adding and then removing the handler leaves FailuresProcessing as it was, so a
-            // handler is never left attached.
+            // Adding and then removing the handler leaves FailuresProcessing as it was; OpenCurrent
+            // detaches it even when an open throws.
             uiApp.Application.FailuresProcessing += Application_OpenFailuresProcessing;
 
             uiApp.Application.FailuresProcessing -= Application_OpenFailuresProcessing;

@@ -220,7 +220,7 @@ namespace Brimeto.Ribbon.DynaOne
         {
             get
             {
-                return regex.IsMatch(FileName);
+                return FileName != null && regex.IsMatch(FileName);
             }
         }
 

@@ -65,6 +65,7 @@ namespace Autodesk.Revit.DB
     {
         private Transform(XYZ origin) { Origin = origin; }
         public XYZ Origin { get; }
+        public bool IsIdentity => Origin.DistanceTo(XYZ.Zero) == 0;
         public static Transform Identity => new Transform(XYZ.Zero);
         public static Transform CreateTranslation(XYZ vector) => new Transform(vector);
         internal XYZ OfPoint(XYZ p) => new XYZ(p.X + Origin.X, p.Y + Origin.Y, p.Z + Origin.Z);

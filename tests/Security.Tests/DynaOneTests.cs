@@ -188,6 +188,30 @@ namespace Security.Tests
             Assert.IsType<Autodesk.Revit.Exceptions.FileNotFoundException>(error.InnerException);
             Assert.All(model.RevitFiles, f => Assert.False(f.Processed));
             Assert.Equal(new[] { "B" }, model.ProcessQueue.Select(f => f.FileName));
+            // The open-warnings handler is not left attached: warnings Revit raises later reach others.
+            int seen = 0;
+            revit.Application.Application.FailuresProcessing += (s, e) => seen += e.GetFailuresAccessor().GetFailureMessages().Count;
+            revit.Application.OpenAndActivateDocument(new FilePath(Temp.RevitFile(dir, "Later.rvt", extra: ", \"OpenWarnings\": [ \"Wall overlap\" ]")), new OpenOptions(), false, null);
+            Assert.Equal(1, seen);
+        }
+
+        [Fact]
+        public void OpenDocumentsAreListedAndFilesCanStillBeAdded()
+        {
+            ExternalCommandData withDocs = Revit.CommandData();
+            string moved = Temp.RevitFile(dir, "Moved.rvt"), open = Temp.RevitFile(dir, "Open.rvt");
+            foreach (string path in new[] { moved, open })
+                withDocs.Application.OpenAndActivateDocument(new FilePath(path), new OpenOptions(), false, null);
+            System.IO.File.Delete(moved);  // still open in Revit, its file gone from disk
+            var listing = new Model { AppInfo = new Command().GetAppInfo() };
+            string message = "";
+            listing.Initialise(withDocs, ref message, new ElementSet());
+
+            listing.AddFilesDropCommand.Execute(new DataObject(DataFormats.FileDrop, new[] { Temp.RevitFile(dir, "Added.rvt") }));
+
+            Assert.Equal(new[] { "Open", null, "Added" }, listing.RevitFiles.Select(f => f.FileName));
+            Assert.All(listing.RevitFiles, f => Assert.False(f.IsBackupFile));
+            Assert.Equal(new[] { "Open", "Added" }, listing.RevitFiles.Where(f => f.Include).Select(f => f.FileName));
         }
 
         [Fact]

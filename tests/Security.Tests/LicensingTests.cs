@@ -130,6 +130,12 @@ namespace Security.Tests
             // A token that cannot be one is refused before asking, with the library's message.
             Assert.Equal(Texts.InvalidToken, new TokenValidationRule().Validate("42 42", null).ErrorContent);
 
+            // An address the server knows no user for gets no token: the flow goes back to the email step.
+            var unknown = new LoginFlowModel { Email = "nobody@127.0.0.1", Status = LoginFlowState.Email };
+            unknown.GetTokenCommand.Execute(null);
+            WaitFor(() => unknown.IsEnabled);
+            Assert.Equal(LoginFlowState.Email, unknown.Status);
+
             LoginFlowModel flow = Login(LicenceServer.Token);
             Assert.Equal(LoginFlowState.Finished, flow.Status);
             Assert.Equal("", flow.Token);
@@ -148,6 +154,8 @@ namespace Security.Tests
             server.Use();
             SignOut();
             Assert.Null(UserStatus.Cookie);
+            // Signing out leaves the cross-process cookie lock free for others.
+            Assert.True(await Task.Run(() => { using (Mutex m = UserStatus.GetGlobalCookieLock()) { m?.ReleaseMutex(); return m != null; } }));
             Assert.DoesNotContain(LicenceServer.Email, UserStatus.LicensingProduct.GetProductSetting("AppListCache"));
         }
 

@@ -60,7 +60,8 @@ namespace Brimeto.AuthAPI.View {
 		public bool IsEnabled { get => _isEnabled; private set => this.SetAndRaise(ref _isEnabled, value); }
 
 		/// <summary>
-		/// The Token step is entered only when the server reply has generated_token set to true.
+		/// The Token step is entered only when the server reply has generated_token set to true;
+		/// otherwise the Email step is shown again.
 		/// </summary>
 		private async void DoGetToken() {
 			IsEnabled = false;
@@ -90,6 +91,8 @@ namespace Brimeto.AuthAPI.View {
 
 				if (res?["generated_token"] != null && (bool)res["generated_token"])
 					Status = LoginFlowState.Token;
+				else
+					Status = LoginFlowState.Email;
 			}
 
 			IsEnabled = true;

@@ -162,12 +162,13 @@ namespace Brimeto.AuthAPI.View
 
         /// <summary>
         /// Hooked to the window's Closed event. An error report is sent on close unless the flow
-        /// already reached the thank-you state, so closing after a normal send does not send twice.
+        /// is already sending it or reached the thank-you state, so closing during or after a
+        /// normal send does not send twice.
         /// Feedback reports are never sent this way.
         /// </summary>
         internal void DialogClosing(object sender, EventArgs e)
         {
-            if (Status != ReportFlowState.Step3ThankYou && IsException)
+            if (Status != ReportFlowState.Step3ThankYou && Status != ReportFlowState.Processing && IsException)
             {
                 PerformSend(true);
             }

@@ -585,9 +585,9 @@ namespace Brimeto.Ribbon.Utils
 			{
 				AutodeskAPI.Transform transform_link = link.GetTotalTransform();
 
-				// Linked geometry is moved into host coordinates only when the link origin is not
-				// zero, so a link that is purely rotated keeps its link-space geometry.
-				if (transform_link.Origin != AutodeskAPI.XYZ.Zero)
+				// Linked geometry is transformed into host coordinates unless the link transform is
+				// the identity, so a link that is only rotated is transformed too.
+				if (!transform_link.IsIdentity)
 				{
 					geomElem = geomElem.GetTransformed(transform_link);
 				}
