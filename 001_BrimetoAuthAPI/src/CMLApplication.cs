@@ -1,5 +1,5 @@
 /*
- * Written from its callers: one application of the product listing, kept per uuid by
+ * One application of the product listing, kept per uuid by
  * UserStatus and shared with its LeaseManager. UpdateFromJson copies the listing entry (keys
  * uuid, name, version, main_category, urls) and keeps the raw entry as JsonApp for the updater
  * (office_templates, zwcad_plugins). Clean brings it back to the state the uuid constructor gives.

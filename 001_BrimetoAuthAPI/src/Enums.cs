@@ -1,5 +1,5 @@
 /*
- * Written from its callers: the state enums used by LeaseManager, UserStatus and the
+ * The state enums used by LeaseManager, UserStatus and the
  * flow dialogs. NoAuth is the default (0) lease state, so an unchecked lease is never licensed.
  */
 namespace Brimeto.AuthAPI

@@ -1,5 +1,5 @@
 /*
- * Written from its callers: what is installed of an application on this machine. The
+ * What is installed of an application on this machine. The
  * installed version is the one its LeaseManager keeps in the registry; Reload tells bindings to
  * read it again, which UserStatus.DoInstallUpdateApp does after an install or update.
  */

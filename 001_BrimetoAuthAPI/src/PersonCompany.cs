@@ -1,5 +1,5 @@
 /*
- * Written from its callers: the signed-in person and the company from the "person" and
+ * The signed-in person and the company from the "person" and
  * "company" objects of the product listing, filled by Newtonsoft ToObject (names match the JSON
  * keys email, name, uuid and web without regard to case).
  */

@@ -1,5 +1,5 @@
 /*
- * Written from its callers: walks the WPF element tree. UserStatus.GetDialogHost climbs
+ * Walks the WPF element tree. UserStatus.GetDialogHost climbs
  * with GetParentObject and looks at a window's direct children with GetChildObjects. It lives in
  * namespace Brimeto.AuthAPI because UserStatus names it without a View qualifier.
  */

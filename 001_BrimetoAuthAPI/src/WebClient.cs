@@ -1,12 +1,11 @@
 /*
- * Written from its callers: the web client of the licensing library. Inside namespace
+ * The web client of the licensing library. Inside namespace
  * Brimeto.AuthAPI the name WebClient resolves to this class rather than System.Net.WebClient.
  * LicensingHost is the host every URL is built on and the issuer a lease token must name. It is
  * read on each use from the environment variable BRIMETO_LICENSING_HOST, else from the registry
  * value "LicensingHost" of the "Licensing" product (HKCU\Software\Brimeto\Licensing), else
- * DefaultLicensingHost. The code names no licensing host; the default is the host that
- * ReporterModel's feedback service was named on, whose .example domain (RFC 2606) never resolves,
- * so without a setting every licensing call and report fails and leases stay NoAuth.
+ * DefaultLicensingHost, a .example domain (RFC 2606) that never resolves, so without a setting
+ * every licensing call and report fails and leases stay NoAuth.
  * ReporterModel's feedback address is built on the same host (UserStatus.BaseURL).
  * The session cookie is kept in UserStatus.Cookie (a Cookie header value, "a=1; b=2"): it is sent
  * with each request to the licensing host, and every Set-Cookie answer from that host is merged

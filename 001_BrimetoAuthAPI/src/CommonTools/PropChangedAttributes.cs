@@ -1,5 +1,5 @@
 /*
- * Written from its callers: marker attributes for view models that raise PropertyChanged
+ * Marker attributes for view models that raise PropertyChanged
  * by hand next to PropertyChanged.Fody weaving. They carry no data and change no behaviour.
  */
 using System;

@@ -1,5 +1,5 @@
 /*
- * Written from its callers: fetches the installer of one application for GenericUpdater.
+ * Fetches the installer of one application for GenericUpdater.
  * The installer is downloaded with the session cookie from the licensing host at
  * {BaseApiURL}/get_installer/{uuid}/ (the same per-uuid scheme as get_auth), and is saved and run
  * under ExecName, "{Name}Setup.exe".

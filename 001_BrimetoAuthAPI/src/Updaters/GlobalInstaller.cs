@@ -1,5 +1,5 @@
 /*
- * Written from its callers: where GenericUpdater writes installers and how it runs them.
+ * Where GenericUpdater writes installers and how it runs them.
  * The directories are tried in order (a temporary folder first, then the user's local application
  * data), so a folder where writing or running fails is skipped. RunProcessAsync starts the file
  * and completes with its exit code; elevated asks Windows to run it as administrator.

@@ -1,5 +1,5 @@
 /*
- * Written from its callers: installs an Office template named by the listing
+ * Installs an Office template named by the listing
  * (office_templates) before an application is installed. The file is downloaded, with the session
  * cookie when it is on the licensing host, into the user's Office templates folder
  * (%APPDATA%\Microsoft\Templates) under the last segment of its URL, replacing an older copy.

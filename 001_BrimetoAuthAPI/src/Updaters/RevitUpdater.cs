@@ -1,5 +1,5 @@
 /*
- * Written from its callers: after an install, adds the project templates (*.rte) that
+ * After an install, adds the project templates (*.rte) that
  * the bundle ships in its RevitTemplates folder to the template list of every Revit version of the
  * user. Revit keeps that list in %APPDATA%\Autodesk\Revit\Autodesk Revit <year>\Revit.ini, in the
  * DefaultTemplate line of its [Directories...] section ("Name=path, Name=path"); a template whose

@@ -1,5 +1,5 @@
 /*
- * Written from its callers: after an install, registers the application's ZWCAD plugins
+ * After an install, registers the application's ZWCAD plugins
  * (the listing's zwcad_plugins: plugin assembly paths relative to the bundle folder) so ZWCAD
  * loads them at start. Like AutoCAD's demand loading, each plugin gets a key under
  * HKCU\Software\ZWSOFT\ZWCAD\<release>\<locale>\Applications\<plugin name> with the assembly path

@@ -1,5 +1,5 @@
 /*
- * Written from its callers: time helpers for lease checks. CurrentTimestamp gives the
+ * Time helpers for lease checks. CurrentTimestamp gives the
  * current UTC time as Unix seconds, the unit of the JWT exp, iat and nbf claims.
  */
 using System;

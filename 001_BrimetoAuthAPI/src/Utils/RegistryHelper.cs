@@ -1,5 +1,5 @@
 /*
- * Written from its callers: per-product settings kept as string values under
+ * Per-product settings kept as string values under
  * HKEY_CURRENT_USER\Software\Brimeto\<product>. The vendor key is the root namespace of these
  * classes (Brimeto). A missing key or value reads as null, and writing null deletes the value.
  * UserStatus keeps its licensing data under the product "Licensing" (AppListCache, Cookie,

@@ -1,5 +1,5 @@
 /*
- * Written from its callers: code-behind of the dialog UserStatus.AppNeedsUpdate shows
+ * Code-behind of the dialog UserStatus.AppNeedsUpdate shows
  * with the outdated CMLApplication as its DataContext; it only loads its markup.
  */
 using System.Windows.Controls;

@@ -1,5 +1,5 @@
 /*
- * Written from its callers: an add-in window creates it on Loaded with its lease manager.
+ * An add-in window creates it on Loaded with its lease manager.
  * It keeps the window title in step with the lease: the title is LeaseManager.WindowTitle (name,
  * version, TRIAL mark and client once the licence was checked) and is set again each time the
  * lease manager reports a change. It lets go of the lease manager when the window closes.

@@ -1,5 +1,5 @@
 /*
- * Written from its callers: windows of the add-ins call InitialiseResources on their own
+ * Windows of the add-ins call InitialiseResources on their own
  * Resources before InitializeComponent, so the library's shared resources resolve in their markup.
  * The shared resources are one ResourceDictionary instance, merged once into each caller.
  */

@@ -1,5 +1,5 @@
 /*
- * Written from its callers: the trial dialog that UserStatus.AppActivateTrialCommand
+ * The trial dialog that UserStatus.AppActivateTrialCommand
  * shows after setting TrialFlowModel.Model.Application. TrialFlowModel holds that application and
  * starts its trial through UserStatus.UseTrialForApp (the markup binds to it through
  * {x:Static view:TrialFlowModel.Model}); after a started trial the listing is

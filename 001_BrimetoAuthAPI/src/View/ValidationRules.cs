@@ -1,5 +1,5 @@
 /*
- * Written from its callers: WPF validation rules of the sign-in and report flows, with
+ * WPF validation rules of the sign-in and report flows, with
  * messages from Texts. GenericEmailAddressValidationRule checks the address format and, once
  * CheckMX has looked a domain up, whether that domain can take mail (DomainCache). The login rule
  * also requires a value. .NET Framework has no mail-exchanger (MX) lookup, so CheckMX checks the
