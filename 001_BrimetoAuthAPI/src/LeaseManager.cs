@@ -398,8 +398,8 @@ namespace Brimeto.AuthAPI
             {
                 // A value under the "NORRALIN"+Name key wins. The setter writes only to Settings,
                 // so a non-empty value under the first key keeps overriding what is written.
-                RegistryHelper llpsh = new RegistryHelper("NORRALIN" + Name);
-                string v = llpsh.GetProductSetting("InstalledVersion");
+                RegistryHelper legacySettings = new RegistryHelper("NORRALIN" + Name);
+                string v = legacySettings.GetProductSetting("InstalledVersion");
                 if (!string.IsNullOrWhiteSpace(v)) return v;
                 return Settings.GetProductSetting("InstalledVersion");
             }

@@ -94,7 +94,7 @@ namespace Brimeto.Ribbon.DynaOne
     /// <summary>
     /// Subclasses the default cloud-open callback without adding any state.
     /// </summary>
-    public class TestCloudCallback : DefaultOpenFromCloudCallback { 
+    public class OpenFromCloudCallback : DefaultOpenFromCloudCallback { 
 
 public override OpenConflictResult OnOpenConflict(OpenConflictScenario scenario)
 {

@@ -241,10 +241,10 @@ namespace Brimeto.Ribbon.DynaOne
 
             if (data.GetDataPresent(DataFormats.FileDrop))
             {
-                string[] df = (string[])data.GetData(DataFormats.FileDrop);
+                string[] droppedPaths = (string[])data.GetData(DataFormats.FileDrop);
                 List<string> fileList = new List<string>();
 
-                foreach (string path in df)
+                foreach (string path in droppedPaths)
                 {
                     bool isFolder = Directory.Exists(path);
 
@@ -845,13 +845,13 @@ namespace Brimeto.Ribbon.DynaOne
         }
         private void AddFile(RevitFile rf)
         {
-            rf.PropertyChanged += Rf_PropertyChanged;
+            rf.PropertyChanged += RevitFile_PropertyChanged;
 
             RevitFiles.Add(rf);
             rf.Include = true;
             NotifyPropertyChanged("CanStartProcess");
         }
-        private void Rf_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void RevitFile_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "Include")
             {
@@ -956,7 +956,7 @@ namespace Brimeto.Ribbon.DynaOne
             UIDocument uiDoc;
             try
             {
-                uiDoc = uiApp.OpenAndActivateDocument(fp, openOpt, false, new TestCloudCallback());
+                uiDoc = uiApp.OpenAndActivateDocument(fp, openOpt, false, new OpenFromCloudCallback());
             }
             finally
             {
@@ -1048,12 +1048,12 @@ namespace Brimeto.Ribbon.DynaOne
 
             // Inputs can only be set on a home workspace; any other workspace gets no handler, so
             // the chain of files does not go on from here.
-            if (DynamoRevit.RevitDynamoModel.CurrentWorkspace is HomeWorkspaceModel Hwsm)
+            if (DynamoRevit.RevitDynamoModel.CurrentWorkspace is HomeWorkspaceModel homeWorkspace)
             {
                 //Set Inputs before running
                 if (DynamoUseInputs)
                 {
-                    foreach (NodeModel node in Hwsm.Nodes.Where(n => n.IsSetAsInput))
+                    foreach (NodeModel node in homeWorkspace.Nodes.Where(n => n.IsSetAsInput))
                     {
                         NodeInputData matchedInput = DynamoInputs.FirstOrDefault(n => n.Id == node.GUID);
 
@@ -1066,13 +1066,13 @@ namespace Brimeto.Ribbon.DynaOne
 
                 // The handler is added before Run so that a quick evaluation is not missed; it
                 // detaches itself once results are read.
-                Hwsm.EvaluationCompleted += ModelToRun_EvaluationCompleted;
+                homeWorkspace.EvaluationCompleted += ModelToRun_EvaluationCompleted;
 
                 // Run is only called here when inputs are used; otherwise the journal data asks
                 // the script to run as it is on load.
                 if (DynamoUseInputs)
                 {
-                    Hwsm.Run();
+                    homeWorkspace.Run();
                 }
             }
         }

@@ -21,7 +21,7 @@ namespace Brimeto.Ribbon.DynaOne
         /// Matches a file name ending in a dot and four digits, such as "Tower.0003" from
         /// "Tower.0003.rvt". IsBackupFile treats such a name as a backup copy.
         /// </summary>
-        private Regex regex = new Regex(@"\.\d{4}$");
+        private Regex backupNameRegex = new Regex(@"\.\d{4}$");
         private bool processed = false;
         private Dictionary<string, string> warnings = new Dictionary<string, string>();
         private Dictionary<string, string> errors = new Dictionary<string, string>();
@@ -31,7 +31,7 @@ namespace Brimeto.Ribbon.DynaOne
         private string error = "";
         private string output = "";
         private string input = "";
-        private string openwarnings = "";
+        private string openWarnings = "";
 
         #region RevitAPI
 
@@ -88,9 +88,9 @@ namespace Brimeto.Ribbon.DynaOne
                 {
                     // Its a BIM 360 file
                     // Check if the cached location exists, if not, we skip it
-                    string c = Utils.Utils.GetCloudModelLocalCacheFilepath(doc, doc.Application.VersionNumber);
-                    if (File.Exists(c))
-                        SetInfo(c);
+                    string cachePath = Utils.Utils.GetCloudModelLocalCacheFilepath(doc, doc.Application.VersionNumber);
+                    if (File.Exists(cachePath))
+                        SetInfo(cachePath);
                 }
                 else if (File.Exists(doc.PathName))
                 {
@@ -104,17 +104,17 @@ namespace Brimeto.Ribbon.DynaOne
         /// <summary>
         /// Whether the file takes part in the run. It starts as false.
         /// </summary>
-        private bool process;
+        private bool include;
         public bool Include
         {
             get
             {
-                return process;
+                return include;
             }
             set
             {
-                if (process == value) return;
-                process = value;
+                if (include == value) return;
+                include = value;
                 NotifyPropertyChanged("Include");
             }
         }
@@ -220,7 +220,7 @@ namespace Brimeto.Ribbon.DynaOne
         {
             get
             {
-                return FileName != null && regex.IsMatch(FileName);
+                return FileName != null && backupNameRegex.IsMatch(FileName);
             }
         }
 
@@ -413,11 +413,11 @@ namespace Brimeto.Ribbon.DynaOne
 
         public string OpenWarnings
         {
-            get { return openwarnings; }
+            get { return openWarnings; }
             set
             {
-                if (System.String.Equals(openwarnings, value, System.StringComparison.Ordinal)) return;
-                openwarnings = value;
+                if (System.String.Equals(openWarnings, value, System.StringComparison.Ordinal)) return;
+                openWarnings = value;
                 NotifyPropertyChanged();
             }
         }

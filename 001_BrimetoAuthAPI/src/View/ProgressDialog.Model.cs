@@ -178,16 +178,16 @@ namespace Brimeto.AuthAPI.View
 
         public LeaseManager AppLeaseManager
         {
-            get => _applease;
+            get => _appLeaseManager;
             private set
             {
-                if (Equals(_applease, value)) return;
-                _applease = value;
+                if (Equals(_appLeaseManager, value)) return;
+                _appLeaseManager = value;
                 OnPropertyChanged(new(nameof(AppLeaseManager)));
             }
         }
         [DoNotNotify]
-        private LeaseManager _applease = null;
+        private LeaseManager _appLeaseManager = null;
 
         public event PropertyChangedEventHandler PropertyChanged;
 

@@ -235,8 +235,8 @@ namespace Brimeto.AuthAPI.View
         {
             try
             {
-                string ch1;
-                string chres;
+                string challengeId;
+                string challengeResponse;
                 using (HttpClient client = new HttpClient())
                 {
                     try
@@ -249,22 +249,22 @@ namespace Brimeto.AuthAPI.View
                         // sent back, and the second only enters the hash. With fewer than two
                         // fields the index throws, the catch returns, and nothing is posted.
                         var res = responseString.Result.Split(',');
-                        ch1 = res[0];
-                        var ch2 = res[1];
+                        challengeId = res[0];
+                        var challengeSalt = res[1];
 
                         // The answer is the MD5 of the ASCII bytes of both fields joined, written
                         // as 32 lowercase hex digits. "X2" gives two uppercase digits for each of
                         // the 16 bytes, and ToLower then lowers them. For example, the fields "a"
                         // and "b" hash the two bytes of "ab".
                         MD5 md5 = MD5.Create();
-                        byte[] bs = Encoding.ASCII.GetBytes(ch1 + ch2);
-                        byte[] hash = md5.ComputeHash(bs);
+                        byte[] challengeBytes = Encoding.ASCII.GetBytes(challengeId + challengeSalt);
+                        byte[] hash = md5.ComputeHash(challengeBytes);
                         StringBuilder sb = new StringBuilder();
                         for (int i = 0; i < hash.Length; i++)
                         {
                             sb.Append(hash[i].ToString("X2"));
                         }
-                        chres = sb.ToString().ToLower();
+                        challengeResponse = sb.ToString().ToLower();
                     }
                     catch (Exception ex)
                     {
@@ -277,8 +277,8 @@ namespace Brimeto.AuthAPI.View
                 var message = new HttpRequestMessage(HttpMethod.Post, POSTAddress);
                 var content = new MultipartFormDataContent
                 {
-                    { new StringContent(ch1), "id" },
-                    { new StringContent(chres), "response" },
+                    { new StringContent(challengeId), "id" },
+                    { new StringContent(challengeResponse), "response" },
                     { new StringContent(WindowTitle), "subject" },
                     { new StringContent(ToString()), "message" }
                 };

@@ -749,29 +749,29 @@ namespace Brimeto.Ribbon.Utils
 	// that encapsulates the needed paramater
 	internal class ParaWrapper
 	{
-		private AutodeskAPI.Element _e;
+		private AutodeskAPI.Element element;
 
-		private AutodeskAPI.Parameter _p(AutodeskAPI.BuiltInParameter bip)
+		private AutodeskAPI.Parameter GetParameter(AutodeskAPI.BuiltInParameter bip)
 		{
-			return _e.get_Parameter(bip);
+			return element.get_Parameter(bip);
 		}
 
 		public ParaWrapper(AutodeskAPI.Element e)
 		{
-			_e = e;
+			element = e;
 		}
 
 		public string StructuralUsage
 		{
 			get
 			{
-				// Throws when the element lacks this built-in parameter, since _p then returns
-				// null.
-				return _p(AutodeskAPI.BuiltInParameter.INSTANCE_STRUCT_USAGE_PARAM).AsValueString();
+				// Throws when the element lacks this built-in parameter, since GetParameter then
+				// returns null.
+				return GetParameter(AutodeskAPI.BuiltInParameter.INSTANCE_STRUCT_USAGE_PARAM).AsValueString();
 			}
 			set
 			{
-				_p(AutodeskAPI.BuiltInParameter.INSTANCE_STRUCT_USAGE_PARAM).Set(value);
+				GetParameter(AutodeskAPI.BuiltInParameter.INSTANCE_STRUCT_USAGE_PARAM).Set(value);
 			}
 		}
 
@@ -779,11 +779,11 @@ namespace Brimeto.Ribbon.Utils
 		{
 			get
 			{
-				return _p(AutodeskAPI.BuiltInParameter.STRUCTURAL).AsValueString();
+				return GetParameter(AutodeskAPI.BuiltInParameter.STRUCTURAL).AsValueString();
 			}
 			set
 			{
-				_p(AutodeskAPI.BuiltInParameter.STRUCTURAL).Set(value);
+				GetParameter(AutodeskAPI.BuiltInParameter.STRUCTURAL).Set(value);
 			}
 		}
 	}
