@@ -1,14 +1,11 @@
 using System;
-using System.CodeDom.Compiler;
 using System.ComponentModel;
-using System.Diagnostics;
 using MaterialDesignThemes.Wpf;
 
 namespace Brimeto.AuthAPI;
 
 public class AppHelpEntry : System.ComponentModel.INotifyPropertyChanged
 {
-    [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
     private string title;
 
     public string Title
@@ -23,7 +20,6 @@ public class AppHelpEntry : System.ComponentModel.INotifyPropertyChanged
         }
     }
 
-    [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
     private string toolTip;
 
     public string ToolTip
@@ -38,7 +34,6 @@ public class AppHelpEntry : System.ComponentModel.INotifyPropertyChanged
         }
     }
 
-    [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
     private System.Action action;
 
     public System.Action Action
@@ -46,14 +41,13 @@ public class AppHelpEntry : System.ComponentModel.INotifyPropertyChanged
         get => this.action;
         set
         {
-            if (object.Equals((object)this.action, (object)value))
+            if (object.Equals(this.action, value))
                 return;
             this.action = value;
             this.OnPropertyChanged(new PropertyChangedEventArgs(nameof(Action)));
         }
     }
 
-    [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
     private MaterialDesignThemes.Wpf.PackIconKind icon = MaterialDesignThemes.Wpf.PackIconKind.Help;
 
     public MaterialDesignThemes.Wpf.PackIconKind Icon
@@ -71,13 +65,11 @@ public class AppHelpEntry : System.ComponentModel.INotifyPropertyChanged
     [field: System.NonSerialized]
     public event PropertyChangedEventHandler PropertyChanged;
 
-    [GeneratedCode("PropertyChanged.Fody", "4.1.0.0")]
-    [DebuggerNonUserCode]
     protected void OnPropertyChanged(PropertyChangedEventArgs eventArgs)
     {
         PropertyChangedEventHandler propertyChangedEventHandler = this.PropertyChanged;
         if (propertyChangedEventHandler == null)
             return;
-        propertyChangedEventHandler((object)this, eventArgs);
+        propertyChangedEventHandler(this, eventArgs);
     }
 }

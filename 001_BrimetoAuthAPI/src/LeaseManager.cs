@@ -165,12 +165,11 @@ namespace Brimeto.AuthAPI
                         Title = View.Texts.Docs,
                         Action = () =>
                         {
-                            var _this = this;
-                            var app = _this.Application;
+                            var app = Application;
                             // The default is a relative docs path built from the API language code
                             // and Name. It is replaced by the application's "docs" URL when one is
                             // present.
-                            var url = $"/{UserStatus.Status.APILangCode}/{_this.Name}/docs/";
+                            var url = $"/{UserStatus.Status.APILangCode}/{Name}/docs/";
                             if (app?.Urls != null)
                             {
                                 if (app.Urls.ContainsKey("docs")) url = app.Urls["docs"];

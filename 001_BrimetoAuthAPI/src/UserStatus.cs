@@ -643,14 +643,13 @@ namespace Brimeto.AuthAPI
                 await OpenUrl(url);
             });
 
-            // The cast picks the synchronous Action<object> constructor overload.
-            AppShowSpecificHelpCommand = new View.SimpleRelayCommand((Action<object>)(o =>
+            AppShowSpecificHelpCommand = new View.SimpleRelayCommand(o =>
             {
                 if (o is AppHelpEntry ahe && ahe.Action != null)
                 {
                     ahe.Action.Invoke();
                 }
-            }));
+            });
 
             AppInstallUpdateCommand = new View.SimpleRelayCommand(async o =>
             {
@@ -913,7 +912,7 @@ namespace Brimeto.AuthAPI
         {
             if (visible)
             {
-                var _ = MessageBox.Show(View.Texts.TLSProxyText, View.Texts.TLSProxyTitle, MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                MessageBox.Show(View.Texts.TLSProxyText, View.Texts.TLSProxyTitle, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 Process.Start(View.Texts.TLSProxyInfoURL);
             }
         }

@@ -396,18 +396,18 @@ namespace Brimeto.Ribbon.DynaOne
 
             // The "sep=" line tells a spreadsheet to split on tabs when opening the file.
             sb.AppendLine($"\"sep={separator}\"");
-            sb.AppendLine($"{string.Join(separator, LocalisedTexts.Directory, LocalisedTexts.Name, LocalisedTexts.Type, LocalisedTexts.Processed, LocalisedTexts.FileOpenWarnings, LocalisedTexts.Errors, LocalisedTexts.Warnings, LocalisedTexts.Outputs, LocalisedTexts.Inputs)}");
+            sb.AppendLine(string.Join(separator, LocalisedTexts.Directory, LocalisedTexts.Name, LocalisedTexts.Type, LocalisedTexts.Processed, LocalisedTexts.FileOpenWarnings, LocalisedTexts.Errors, LocalisedTexts.Warnings, LocalisedTexts.Outputs, LocalisedTexts.Inputs));
 
             foreach (RevitFile file in RevitFiles)
             {
-                sb.AppendLine($"{string.Join(separator, file.Directory, file.FileName, file.FileType.ToString(), file.Processed.ToString(), FormatTxt(file.OpenWarnings), FormatTxt(file.Error), FormatTxt(file.Warning), FormatTxt(file.Output), FormatTxt(file.Input))}");
+                sb.AppendLine(string.Join(separator, file.Directory, file.FileName, file.FileType.ToString(), file.Processed.ToString(), FormatTxt(file.OpenWarnings), FormatTxt(file.Error), FormatTxt(file.Warning), FormatTxt(file.Output), FormatTxt(file.Input)));
             }
 
             string fileName = "DynaOneReport.csv";
 
             // "HH" is a 24-hour clock, so reports made twelve hours apart in one day get their own
             // names.
-            string timeStamp = $"{DateTime.Now.ToString("yyyyMMdd-HHmmss")}";
+            string timeStamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
 
             string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"{timeStamp}_{fileName}");
 
@@ -741,13 +741,11 @@ namespace Brimeto.Ribbon.DynaOne
                 { "dynModelShutDown", true.ToString() },
             };
 
-            DynamoRevitCommandData dynRevitCommandData = new DynamoRevitCommandData
+            return new DynamoRevitCommandData
             {
                 Application = uiApp,
                 JournalData = journalData
             };
-
-            return dynRevitCommandData;
         }
         private void CleanPrevious()
         {
@@ -834,12 +832,9 @@ namespace Brimeto.Ribbon.DynaOne
                 InitialDirectory = defaultDirectory
             };
 
-            bool? result = op.ShowDialog();
-
-            if (result == true)
+            if (op.ShowDialog() == true)
             {
-                string[] selectedFiles = op.FileNames;
-                AddFiles(selectedFiles);
+                AddFiles(op.FileNames);
                 AppInfo.Settings.SetProductSetting("FilesDirectory", System.IO.Path.GetDirectoryName(op.FileName));
             }
         }
@@ -1009,7 +1004,7 @@ namespace Brimeto.Ribbon.DynaOne
                 SynchronizeWithCentralOptions swcOptions = new SynchronizeWithCentralOptions();
                 // True hands back all elements and worksets on sync; false keeps what this user
                 // borrowed.
-                if (RelinquishAll) swcOptions.SetRelinquishOptions(new RelinquishOptions(true)); else swcOptions.SetRelinquishOptions(new RelinquishOptions(false));
+                swcOptions.SetRelinquishOptions(new RelinquishOptions(RelinquishAll));
 
                 TransactWithCentralOptions tOptions = new TransactWithCentralOptions();
 

@@ -2,7 +2,6 @@ using Autodesk.Revit.DB;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
@@ -35,32 +34,21 @@ namespace Brimeto.Ribbon.DynaOne
 
         #region RevitAPI
 
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private bool wasActive;
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private bool wasOpened;
 
         #endregion RevitAPI
 
         #region BasicFileInfo
 
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private string path;
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private FileType fileType;
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private bool isWorkshared;
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private bool isCentral;
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private bool isLocal;
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private string version;
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private int versionAsInt;
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private bool isSavedInLaterVersion;
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private string username;
 
         #endregion BasicFileInfo

@@ -9,7 +9,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
@@ -37,9 +36,7 @@ namespace Brimeto.AuthAPI.View {
 		/// Starts as Processing. LoginFlowDialog switches it to Email after InitializeComponent,
 		/// and because the value differs, PropertyChanged is raised.
 		/// </summary>
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)]
 		private LoginFlowState _status = LoginFlowState.Processing;
-		[DebuggerBrowsable(DebuggerBrowsableState.Never)]
 		private bool _isEnabled = true;
 
 		public LoginFlowModel() {

@@ -291,7 +291,7 @@ namespace Brimeto.AuthAPI.View
                 {
                     try
                     {
-                        var uploadResponse = await client.SendAsync(message);
+                        await client.SendAsync(message);
                     }
                     catch
                     {
@@ -337,7 +337,7 @@ namespace Brimeto.AuthAPI.View
                 sb.AppendLine()
                     .AppendLine("--------------------")
                     .AppendLine()
-                    .AppendLine($"[Exception Info {1}]")
+                    .AppendLine("[Exception Info 1]")
                     .AppendLine()
                     .AppendLine(ExceptionHierarchyToString(Exception));
                 sb.AppendLine()

@@ -143,7 +143,6 @@ namespace Brimeto.Ribbon.Utils
 		}
 		public static AutodeskAPI.ScheduleSheetInstance GetScheduleViewport(AutodeskAPI.View view, IEnumerable<AutodeskAPI.ScheduleSheetInstance> possibleViewports)
 		{
-			AutodeskAPI.Document doc = view.Document;
 			foreach (AutodeskAPI.ScheduleSheetInstance viewPort in possibleViewports)
 			{
 				if (viewPort != null)
@@ -373,7 +372,6 @@ namespace Brimeto.Ribbon.Utils
 		{
 			double angle = v1.AngleTo(v2);
 			angle = Math.Round(angle, 10); // up to double-precision digits in decimal
-			double pi = Math.Round(Math.PI, 10);
 
 			return angle == 0;
 		}
@@ -511,7 +509,7 @@ namespace Brimeto.Ribbon.Utils
 			{
 				trans.Start("InternalHelpers - ShowVector");
 				AutodeskAPI.SketchPlane geometrySketch = AutodeskAPI.SketchPlane.Create(doc, geometryPlane);
-				AutodeskAPI.ModelCurve lineModel = doc.Create.NewModelCurve(l, geometrySketch);
+				doc.Create.NewModelCurve(l, geometrySketch);
 
 				trans.Commit();
 			}
@@ -523,7 +521,7 @@ namespace Brimeto.Ribbon.Utils
 				AutodeskAPI.Plane geometryPlane = AutodeskAPI.Plane.CreateByThreePoints(line.GetEndPoint(0), line.GetEndPoint(1), new AutodeskAPI.XYZ(8, 9, 10));
 				trans.Start("InternalHelpers - CreateModelLine");
 				AutodeskAPI.SketchPlane geometrySketch = AutodeskAPI.SketchPlane.Create(doc, geometryPlane);
-				AutodeskAPI.ModelCurve lineModel = doc.Create.NewModelCurve(line, geometrySketch);
+				doc.Create.NewModelCurve(line, geometrySketch);
 				trans.Commit();
 			}
 		}
