@@ -15,9 +15,7 @@ using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using Brimeto.AuthAPI;
-using Brimeto.Ribbon.Properties;
 using Brimeto.Ribbon.Resources;
-using Brimeto.AuthAPI.Service;
 using Brimeto.AuthAPI.View;
 using Brimeto.Ribbon.Utils;
 using Brimeto.Ribbon;
@@ -32,7 +30,6 @@ using Dynamo.Engine;
 using Dynamo.Graph.Nodes.CustomNodes;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using NORRALINUtils.DialogUtils;
 
 namespace Brimeto.Ribbon.DynaOne
 {

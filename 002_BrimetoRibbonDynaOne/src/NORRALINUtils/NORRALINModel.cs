@@ -77,7 +77,3 @@ namespace NORRALINUtils
         public string GetName() => model.GetType().FullName;
     }
 }
-
-namespace NORRALINUtils.DialogUtils
-{
-}
