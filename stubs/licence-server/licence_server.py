@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for the licensing server that Brimeto.AuthAPI (001_BrimetoAuthAPI/src) talks to.
+"""Stand-in for the licensing server that Brimeto.AuthAPI (Brimeto.AuthAPI/src) talks to.
 
 It is only for trying the library's sign-in, listing, trial and update paths against a server on
 this machine. It ALWAYS REFUSES A LICENCE: it holds no key, signs nothing, and get_auth never
