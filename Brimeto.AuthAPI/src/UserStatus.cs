@@ -110,10 +110,10 @@ namespace Brimeto.AuthAPI
                 switch (this.ApplicationFilter)
                 {
                     case ApplicationFilter.BIM:
-                        f = new Predicate<object>((o) => o is CMLApplication ea && ea.MainCategory == "revit");
+                        f = new Predicate<object>((o) => o is CMLApplication app && app.MainCategory == "revit");
                         break;
                     case ApplicationFilter.CAD:
-                        f = new Predicate<object>((o) => o is CMLApplication ea && ea.MainCategory == "autocad");
+                        f = new Predicate<object>((o) => o is CMLApplication app && app.MainCategory == "autocad");
                         break;
                     case ApplicationFilter.All:
                     default:
