@@ -629,11 +629,7 @@ namespace Brimeto.AuthAPI
             // Clears the cookie under the cross-process lock, then Update reloads the listing.
             SignOutCommand = new View.SimpleRelayCommand(async o =>
             {
-                using (var cookieLock = GetGlobalCookieLock())
-                {
-                    UserStatus.Cookie = null;
-                    cookieLock?.ReleaseMutex();
-                }
+                WebClient.WithCookieLock(() => UserStatus.Cookie = null);
 
                 await Task.WhenAll(new[] { Update() });
             });

@@ -115,7 +115,7 @@ namespace Brimeto.AuthAPI
         /// Runs f holding the cross-process cookie lock, and releases the lock afterwards. If the
         /// lock is not granted in time, f runs without it.
         /// </summary>
-        private static T WithCookieLock<T>(Func<T> f)
+        internal static T WithCookieLock<T>(Func<T> f)
         {
             Mutex m = UserStatus.GetGlobalCookieLock();
             try
